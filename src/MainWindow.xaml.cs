@@ -257,6 +257,7 @@ namespace GBS_SSI_BT_Configurator
 
                     case 0x0A: // Threshold
                         sensorParameter.thresholdmulti = Convert.ToInt32(code);
+                        txb_ThresholdMultiplier.Text = sensorParameter.thresholdmulti.ToString();
                         break;
 
                     case 0x0B: // Modelnumber1
@@ -309,8 +310,8 @@ namespace GBS_SSI_BT_Configurator
                     case 0x12: // SSIResolution
                         sensorParameter.ssi.resolution = Convert.ToInt32(code);
 
-                        // Resolutions 5, 10, 20, 50 and 100 µm map to combo indexes 0 to 4. The
-                        // hidden 1 µm entry is never selected from a sensor reading.
+                        // Resolutions 5, 10, 20, 50 and 100 µm map to combo indexes 0 to 4. 1 µm
+                        // selects the hidden last entry and shows it, as MenuItem_Open_Click does.
                         switch (sensorParameter.ssi.resolution)
                         {
                             case 5:
@@ -331,6 +332,11 @@ namespace GBS_SSI_BT_Configurator
 
                             case 20:
                                 cmb_Resolution.SelectedIndex = 2;
+                                break;
+
+                            case 1:
+                                cmb_Resolution.SelectedIndex = 5;
+                                cmbi_1u.Visibility = Visibility.Visible;
                                 break;
 
                             default:
@@ -457,22 +463,27 @@ namespace GBS_SSI_BT_Configurator
 
                     case 0x1E: // Alarm Voltage low
                         sensorParameter.alarm.voltagelow = Convert.ToInt32(code);
+                        txb_LowVoltage.Text = sensorParameter.alarm.voltagelow.ToString();
                         break;
 
                     case 0x1F: // Alarm Voltage high
                         sensorParameter.alarm.voltagehigh = Convert.ToInt32(code);
+                        txb_HighVoltage.Text = sensorParameter.alarm.voltagehigh.ToString();
                         break;
 
                     case 0x20: // Alarm Threshold low
                         sensorParameter.alarm.thresholdlow = Convert.ToInt32(code);
+                        txb_LowThresholdLevel.Text = sensorParameter.alarm.thresholdlow.ToString();
                         break;
 
                     case 0x21: // Alarm Threshold high
                         sensorParameter.alarm.thresholdhigh = Convert.ToInt32(code);
+                        txb_HighThresholdLevel.Text = sensorParameter.alarm.thresholdhigh.ToString();
                         break;
 
                     case 0x22: // Update Time
                         sensorParameter.alarm.updateinterval = Convert.ToInt32(code);
+                        txb_UpdateTime.Text = sensorParameter.alarm.updateinterval.ToString();
                         break;
 
                     case 0x23: // Autodetection Active
@@ -539,11 +550,13 @@ namespace GBS_SSI_BT_Configurator
 
                     case 0x29: // V25 Ref Volatge Value
                         sensorParameter.temperature.V25 = Convert.ToInt32(code);
+                        Vref25 = (uint)sensorParameter.temperature.V25;
                         lbl_VrefTemp.Content = sensorParameter.temperature.V25.ToString();
                         break;
 
                     case 0x2A: // Temperature Sensor AVG_Slope
                         sensorParameter.temperature.AVG_Slope = Convert.ToInt32(code);
+                        SLOPE = (uint)sensorParameter.temperature.AVG_Slope;
                         break;
 
                     case 0x2B: // BT Max Speed
@@ -582,6 +595,7 @@ namespace GBS_SSI_BT_Configurator
 
                     case 0x7E:  //µC Temperatur
                         lbl_µCTemperature.Content = code + " °C";
+                        lbl_µCTempCounts.Content = TempCounts.ToString();
                         break;
 
                     default:
@@ -786,10 +800,12 @@ namespace GBS_SSI_BT_Configurator
                                 , _tmp[2], _tmp[3], _tmp[4], _tmp[5]);
 
                             uint f1 = Convert.ToUInt32(texttemp, 16);
-                            // Everything inside the cast is uint arithmetic, so the fraction is
-                            // dropped before rounding. Example: Vref25 = 1000, f1 = 980 and SLOPE
-                            // = 40 give 20 × 100 / 40 + 25 = 75.
-                            double f2 = (double)((Vref25 - f1) * 100 / SLOPE + 25);
+                            TempCounts = f1;
+                            // Computed signed and in double, so counts above Vref25 (below 25 °C)
+                            // give a negative difference and the fraction is kept for the
+                            // rounding. Example: Vref25 = 1000 and SLOPE = 40: f1 = 980 gives
+                            // 20 × 100 / 40 + 25 = 75, 983 gives 67.5, 1002 gives 20.
+                            double f2 = ((double)Vref25 - f1) * 100 / SLOPE + 25;
 
                             DataReceived uiHandler = new DataReceived(OnDataReceived);
                             Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(f2, 2).ToString(), _tmp[1] });
@@ -876,8 +892,8 @@ namespace GBS_SSI_BT_Configurator
         }
 
         /// <summary>
-        /// Sends a read request ('R', 0x52) for every address from 0 to 46, 47 requests in all. The
-        /// answers fill sensorParameter asynchronously. Does nothing in demo (Skip) mode.
+        /// Sends a read request ('R', 0x52) for every address from 0 to 47 (0x2F), 48 requests in
+        /// all. The answers fill sensorParameter asynchronously. Does nothing in demo (Skip) mode.
         /// </summary>
         private void readAllSensorData()
         {
@@ -887,7 +903,7 @@ namespace GBS_SSI_BT_Configurator
                 double percentComplete = 0.0; // Holds Percent Complete for ProgressBar
                 progressBar2.Value = 0.0; // Sets Value to 0
                 progressBar1.Value = 0.0; // Sets Value to 0
-                double MAX_COUNTER = 46.0; // Number of Adresses
+                double MAX_COUNTER = 47.0; // Number of Adresses
 
                 //while loading - always disable timer
                 if (ContinuouslyTimer.IsEnabled)
@@ -940,8 +956,8 @@ namespace GBS_SSI_BT_Configurator
                         Dispatcher.Invoke(updateProgressBar1, DispatcherPriority.Background, ProgressBar.ValueProperty, percentComplete);
                     }
 
-                    // The value is reported before it is advanced. It therefore runs 0, 100/46,
-                    // and so on, and reaches 100 at address 46.
+                    // The value is reported before it is advanced. It therefore runs 0, 100/47,
+                    // and so on, and reaches 100 at address 47.
                     percentComplete += 100.0 / MAX_COUNTER;
                     Thread.Sleep(10);
                 }
@@ -1090,7 +1106,7 @@ namespace GBS_SSI_BT_Configurator
 
                 //Resolution
                 onebyte[1] = 18;
-                // Only indexes 0 to 4 send a frame. The 1 µm entry (index 5) writes no resolution.
+                // Indexes 0 to 4 send 5, 10, 20, 50 and 100 µm; the 1 µm entry (index 5) sends 1.
                 switch (cmb_Resolution.SelectedIndex)
                 {
                     case 0:
@@ -1115,6 +1131,11 @@ namespace GBS_SSI_BT_Configurator
 
                     case 2:
                         onebyte[5] = 20;
+                        BluetoothPort.Write(onebyte, 0, onebyte.Length);
+                        break;
+
+                    case 5:
+                        onebyte[5] = 1;
                         BluetoothPort.Write(onebyte, 0, onebyte.Length);
                         break;
                 }
@@ -1402,8 +1423,7 @@ namespace GBS_SSI_BT_Configurator
                                 cmb_Resolution.SelectedIndex = 2;
                                 break;
 
-                            // 1 µm is accepted from a file only. The hidden combo entry is shown
-                            // so that the value can be displayed.
+                            // The hidden combo entry is shown so that the value can be displayed.
                             case 1:
                                 cmb_Resolution.SelectedIndex = 5;
                                 cmbi_1u.Visibility = Visibility.Visible;
@@ -1571,8 +1591,17 @@ namespace GBS_SSI_BT_Configurator
             }
         }
 
+        /// <summary>
+        /// Closing the window runs Window_Closed_1, which saves the port choice (SavePortSettings)
+        /// and ends the session with 0x21. The port is then freed for the new instance, which
+        /// opens the chosen port and reads the sensor afresh.
+        /// </summary>
         private void RestartApplication()
         {
+            Close();
+            BluetoothPort.Close();
+            System.Diagnostics.Process.Start(Application.ResourceAssembly.Location);
+            Application.Current.Shutdown();
         }
 
         /// <summary>
@@ -2009,10 +2038,12 @@ namespace GBS_SSI_BT_Configurator
 
         private void btn_openCOMPORT_Click(object sender, RoutedEventArgs e)
         {
+            openSerialPort();
         }
 
         private void btn_sendProg_Click(object sender, RoutedEventArgs e)
         {
+            SendProg();
         }
 
         private void btn_readAll_Click(object sender, RoutedEventArgs e)
@@ -2030,11 +2061,26 @@ namespace GBS_SSI_BT_Configurator
 
         private void btn_write_Click(object sender, RoutedEventArgs e)
         {
+            if (Skip == false)
+            {
+                uint data;
+                try
+                {
+                    data = Convert.ToUInt32(txb_data.Text);
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("Please enter a valid Data value (0 ... 4294967295)", "Exception!", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+
+                SendData(0x57, (byte)cmb_adress.SelectedIndex, BitConverter.GetBytes(data));
+            }
         }
 
         private void btn_save_Click(object sender, RoutedEventArgs e)
         {
-            SendData(0x52, (byte)cmb_adress.SelectedIndex);
+            SendData(0x53, 0x00);   //save as user
         }
 
         private void btn_ChartClose_Click(object sender, RoutedEventArgs e)
@@ -2096,17 +2142,17 @@ namespace GBS_SSI_BT_Configurator
             lbl_CycleTimeSync.Content = Convert.ToString(CTSync + "µs");
             lbl_CycleTimeProgSync.Content = Convert.ToString(CTSyncProg);
 
-            // Charge pump choice by length: 51 to 440 mm is 1 stage, 442 to 1200 mm is 2 stages,
-            // 1202 mm and above is 4 stages. Other lengths keep the current choice.
+            // Charge pump choice by length: 51 to 440 mm is 1 stage, 441 to 1200 mm is 2 stages,
+            // 1201 mm and above is 4 stages. Other lengths keep the current choice.
             if (ilength > 50 && ilength <= 440)
             {
                 rdbtn_1Stages.IsChecked = true;
             }
-            if (ilength > 441 && ilength <= 1200)
+            if (ilength > 440 && ilength <= 1200)
             {
                 rdbtn_2Stages.IsChecked = true;
             }
-            if (ilength > 1201)
+            if (ilength > 1200)
             {
                 rdbtn_4Stages.IsChecked = true;
             }
