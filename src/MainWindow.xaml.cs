@@ -1659,6 +1659,7 @@ namespace GBS_SSI_BT_Configurator
                         break;
                 }
             }
+            reader.Close();
             FlowDocReader2.Document.Blocks.Add(List1);
         }
 
