@@ -172,7 +172,7 @@ namespace GBS_SSI_BT_Configurator
                         animatedY[animatedY.Length - 1] = Convert.ToDouble(lbl_Position.Content);
                         animatedDataSource.RaiseDataChanged();
 
-                        headerContents.Text = string.Format("Position = {0:N2}", lbl_Position.Content);
+                        headerContents.Text = string.Format("Position = {0:N2}", animatedY[animatedY.Length - 1]);
                     }
                 }
                 catch(System.InvalidOperationException _ex)
@@ -664,6 +664,13 @@ namespace GBS_SSI_BT_Configurator
                 if ((cont == 3) && (buffer == 13) && (_tmp[0] == 0x06))
                 {
                     break;
+                }
+                // A frame out of step has no CR at position 7. Its oldest byte is dropped, so the
+                // frame falls back into step on a later CR instead of running past the buffer.
+                if ((cont == 7) && (buffer != 13))
+                {
+                    Array.Copy(_tmp, 1, _tmp, 0, 6);
+                    cont = 6;
                 }
 
             } while (buffer != 13 || cont != 7);
@@ -1586,6 +1593,7 @@ namespace GBS_SSI_BT_Configurator
                 }
                 catch (Exception)
                 {
+                    reader.Close();
                     MessageBox.Show("Invalid File", "Exception!", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
@@ -2015,6 +2023,8 @@ namespace GBS_SSI_BT_Configurator
         {
             if (!ContinuouslyTimer.IsEnabled)
             {
+                // Removed first, so that a start after a stop leaves one handler and not two.
+                ContinuouslyTimer.Tick -= new EventHandler(ContinuouslyTimer_Tick);
                 ContinuouslyTimer.Tick += new EventHandler(ContinuouslyTimer_Tick);
                 // Polls the position every 20 ms with "R?". Each answer comes back as code 0x3F.
                 ContinuouslyTimer.Interval = new TimeSpan(0, 0, 0, 0, 20);
@@ -2111,8 +2121,19 @@ namespace GBS_SSI_BT_Configurator
 
         private void calculateCT()
         {
+            // A length that is not a number is warned about and, like an empty box, keeps the
+            // previous length.
             if ("" != txb_Length.Text.ToString())
-                ilength = Convert.ToInt32(txb_Length.Text.ToString());
+            {
+                try
+                {
+                    ilength = Convert.ToInt32(txb_Length.Text.ToString());
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("Please enter a valid Length", "Exception!", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+            }
 
             if (ilength > 0 && ilength <= 299)
             {
@@ -2165,7 +2186,17 @@ namespace GBS_SSI_BT_Configurator
             int ScaleFactor = 0;
 
             if ("" != txb_Gradient.Text.ToString())
-                r = Convert.ToInt32(txb_Gradient.Text.ToString());
+            {
+                try
+                {
+                    r = Convert.ToInt32(txb_Gradient.Text.ToString());
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("Please enter a valid Gradient", "Exception!", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+            }
 
             // Scale factor = gradient × 4096 / 100, rounded. Example: 283 gives 11591.68, which
             // becomes 11592.
