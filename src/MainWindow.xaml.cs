@@ -153,9 +153,9 @@ namespace GBS_SSI_BT_Configurator
                 {
                     // A raw value equal to the configured error value is shown as it is, not
                     // scaled. This keeps the error marker recognisable.
-                    if (Convert.ToInt32(code) == Convert.ToInt32(sensorParameter.ssi.errordata))
+                    if (Convert.ToInt32(code) == sensorParameter.ssi.errordata)
                     {
-                        lbl_Position.Content = Convert.ToString(Convert.ToInt32(sensorParameter.ssi.errordata));
+                        lbl_Position.Content = sensorParameter.ssi.errordata.ToString();
                     }
                     else
                     {
@@ -181,7 +181,7 @@ namespace GBS_SSI_BT_Configurator
             }
             else
             {
-                richTextBox1.AppendText(code.ToString() + "\r");
+                richTextBox1.AppendText(code + "\r");
                 richTextBox1.ScrollToEnd();
 
                 switch (cmd)
@@ -263,31 +263,31 @@ namespace GBS_SSI_BT_Configurator
                     case 0x0B: // Modelnumber1
                         // Each model number part holds 4 characters, and the last part holds 3. A
                         // part made only of NUL characters is shown as one space.
-                        sensorParameter.modelnumber1_4 = code.ToString().Remove(4);
+                        sensorParameter.modelnumber1_4 = code.Remove(4);
                         if (sensorParameter.modelnumber1_4 == "\0\0\0\0")
                             sensorParameter.modelnumber1_4 = " ";
                         break;
 
                     case 0x0C: // Modelnumber2
-                        sensorParameter.modelnumber5_8 = code.ToString().Remove(4);
+                        sensorParameter.modelnumber5_8 = code.Remove(4);
                         if (sensorParameter.modelnumber5_8 == "\0\0\0\0")
                             sensorParameter.modelnumber5_8 = " ";
                         break;
 
                     case 0x0D: // Modelnumber3
-                        sensorParameter.modelnumber9_12 = code.ToString().Remove(4);
+                        sensorParameter.modelnumber9_12 = code.Remove(4);
                         if (sensorParameter.modelnumber9_12 == "\0\0\0\0")
                             sensorParameter.modelnumber9_12 = " ";
                         break;
 
                     case 0x0E: // Modelnumber4
-                        sensorParameter.modelnumber13_16 = code.ToString().Remove(4);
+                        sensorParameter.modelnumber13_16 = code.Remove(4);
                         if (sensorParameter.modelnumber13_16 == "\0\0\0\0")
                             sensorParameter.modelnumber13_16 = " ";
                         break;
 
                     case 0x0F: // Modelnumber5
-                        sensorParameter.modelnumber17_20 = code.ToString().Substring(0, 3);
+                        sensorParameter.modelnumber17_20 = code.Substring(0, 3);
                         if (sensorParameter.modelnumber17_20 == "\0\0\0")
                             sensorParameter.modelnumber17_20 = " ";
                         // The label is built only when the fifth part arrives, so the first four
@@ -632,7 +632,7 @@ namespace GBS_SSI_BT_Configurator
 
         private void OnByteReceived(string code)
         {
-            richTextBox1.AppendText(code.ToString() + "\r");
+            richTextBox1.AppendText(code + "\r");
         }
 
         /// <summary>
@@ -778,7 +778,7 @@ namespace GBS_SSI_BT_Configurator
                             uint f1 = Convert.ToUInt32(texttemp, 16);
                             // LSB is the ADC step in millivolts (3000 / 2^12). Example: 1000
                             // counts × 0.80566 / 1000 = 0.81 V after rounding.
-                            double f2 = ((double)f1) * LSB / 1000.0;
+                            double f2 = f1 * LSB / 1000.0;
 
                             DataReceived uiHandler = new DataReceived(OnDataReceived);
                             Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(f2, 2).ToString(), _tmp[1] });
@@ -794,7 +794,7 @@ namespace GBS_SSI_BT_Configurator
                             // This is the same millivolt scaling, then multiplied by 8.05 and
                             // offset by 1.0. Example: 1000 counts gives 0.80566 × 8.05 + 1.0 =
                             // 7.49 V.
-                            double f2 = ((double)f1) * LSB / 1000.0 * 8.05 + 1.0;
+                            double f2 = f1 * LSB / 1000.0 * 8.05 + 1.0;
 
                             DataReceived uiHandler = new DataReceived(OnDataReceived);
                             Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(f2, 2).ToString(), _tmp[1] });
@@ -812,7 +812,7 @@ namespace GBS_SSI_BT_Configurator
                             // give a negative difference and the fraction is kept for the
                             // rounding. Example: Vref25 = 1000 and SLOPE = 40: f1 = 980 gives
                             // 20 × 100 / 40 + 25 = 75, 983 gives 67.5, 1002 gives 20.
-                            double f2 = ((double)Vref25 - f1) * 100 / SLOPE + 25;
+                            double f2 = ((double)Vref25 - f1) * 100 / SLOPE + V25_REF_TEMP;
 
                             DataReceived uiHandler = new DataReceived(OnDataReceived);
                             Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(f2, 2).ToString(), _tmp[1] });
@@ -830,7 +830,7 @@ namespace GBS_SSI_BT_Configurator
                             // 3) characters.
                             for (var i = 2; i < (2 + 5); i++)
                             {
-                                _str += Convert.ToString((Char)Convert.ToInt32((_tmp[i].ToString("X2")), 16));
+                                _str += (char)_tmp[i];
                             }
                         }
                         DataReceived modelparser = new DataReceived(OnDataReceived);
@@ -1646,7 +1646,7 @@ namespace GBS_SSI_BT_Configurator
                 switch (reader.NodeType)
                 {
                     case XmlNodeType.Element:
-                        _xmlline = reader.Name.ToString();
+                        _xmlline = reader.Name;
                         // An element followed directly by whitespace has child elements, not text,
                         // so it is shown as a separator line.
                         reader.Read();
@@ -1679,8 +1679,6 @@ namespace GBS_SSI_BT_Configurator
         {
             // create symbolic report to be printed by FlowDocumentReader later
 
-            // initialize variables
-            float n = 0;
             tbc_Window.SelectedIndex = 3;
 
             //Report-View Sensor Information
@@ -1735,11 +1733,9 @@ namespace GBS_SSI_BT_Configurator
                 tx_RepFormat.Text = "Gray";
             }
 
-            n = sensorParameter.ssi.dataformat.nbit;
-            tx_RepDataLenght.Text = (n.ToString() + " bits");
+            tx_RepDataLenght.Text = (sensorParameter.ssi.dataformat.nbit.ToString() + " bits");
 
-            n = sensorParameter.ssi.resolution;
-            tx_RepResolution.Text = (n.ToString() + " µm");
+            tx_RepResolution.Text = (sensorParameter.ssi.resolution.ToString() + " µm");
 
             if (sensorParameter.ssi.measmode.mode == (int)MeasuringMode.ASYNCHRON)
             {
@@ -2123,11 +2119,11 @@ namespace GBS_SSI_BT_Configurator
         {
             // A length that is not a number is warned about and, like an empty box, keeps the
             // previous length.
-            if ("" != txb_Length.Text.ToString())
+            if ("" != txb_Length.Text)
             {
                 try
                 {
-                    ilength = Convert.ToInt32(txb_Length.Text.ToString());
+                    ilength = Convert.ToInt32(txb_Length.Text);
                 }
                 catch (Exception)
                 {
@@ -2154,14 +2150,14 @@ namespace GBS_SSI_BT_Configurator
             // mm gives 500000 / 343 + 170 = 1627.7, /4 = 406.9, so 407 µs, stored as 1628.
             CTAsync = Convert.ToInt16((ctasync / 4.0) + .5);
             CTAsyncProg = CTAsync * 4;
-            lbl_CycleTimeAsync.Content = Convert.ToString(CTAsync + "µs");
+            lbl_CycleTimeAsync.Content = CTAsync + "µs";
             lbl_CycleTimeProgAsync.Content = Convert.ToString(CTAsyncProg);
 
             // The synchronous time always uses the formula for above 600 mm, whatever the length.
             ctsync = ((ilength * 1000) / 668.0) + 208.0;
             CTSync = Convert.ToInt16((ctsync / 4.0) + .5);
             CTSyncProg = CTSync * 4;
-            lbl_CycleTimeSync.Content = Convert.ToString(CTSync + "µs");
+            lbl_CycleTimeSync.Content = CTSync + "µs";
             lbl_CycleTimeProgSync.Content = Convert.ToString(CTSyncProg);
 
             // Charge pump choice by length: 51 to 440 mm is 1 stage, 441 to 1200 mm is 2 stages,
@@ -2185,11 +2181,11 @@ namespace GBS_SSI_BT_Configurator
             int r = 0;
             int ScaleFactor = 0;
 
-            if ("" != txb_Gradient.Text.ToString())
+            if ("" != txb_Gradient.Text)
             {
                 try
                 {
-                    r = Convert.ToInt32(txb_Gradient.Text.ToString());
+                    r = Convert.ToInt32(txb_Gradient.Text);
                 }
                 catch (Exception)
                 {
