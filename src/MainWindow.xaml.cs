@@ -772,50 +772,50 @@ namespace GBS_SSI_BT_Configurator
                     case 0x7D: // ThresholdHigh Sensor
                     case 0x7B: // ThresholdPWM Sensor
                         {
-                            string texttemp = string.Format("{0:X2}{1:X2}{2:X2}{3:X2}"
+                            string _tmpstr = string.Format("{0:X2}{1:X2}{2:X2}{3:X2}"
                                 , _tmp[2], _tmp[3], _tmp[4], _tmp[5]);
 
-                            uint f1 = Convert.ToUInt32(texttemp, 16);
+                            uint counts = Convert.ToUInt32(_tmpstr, 16);
                             // LSB is the ADC step in millivolts (3000 / 2^12). Example: 1000
                             // counts × 0.80566 / 1000 = 0.81 V after rounding.
-                            double f2 = f1 * LSB / 1000.0;
+                            double value = counts * LSB / 1000.0;
 
                             DataReceived uiHandler = new DataReceived(OnDataReceived);
-                            Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(f2, 2).ToString(), _tmp[1] });
+                            Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(value, 2).ToString(), _tmp[1] });
                         }
                         break;
 
                     case 0x5B: // VCC Sensor
                         {
-                            string texttemp = string.Format("{0:X2}{1:X2}{2:X2}{3:X2}"
+                            string _tmpstr = string.Format("{0:X2}{1:X2}{2:X2}{3:X2}"
                                 , _tmp[2], _tmp[3], _tmp[4], _tmp[5]);
 
-                            uint f1 = Convert.ToUInt32(texttemp, 16);
+                            uint counts = Convert.ToUInt32(_tmpstr, 16);
                             // This is the same millivolt scaling, then multiplied by 8.05 and
                             // offset by 1.0. Example: 1000 counts gives 0.80566 × 8.05 + 1.0 =
                             // 7.49 V.
-                            double f2 = f1 * LSB / 1000.0 * 8.05 + 1.0;
+                            double value = counts * LSB / 1000.0 * 8.05 + 1.0;
 
                             DataReceived uiHandler = new DataReceived(OnDataReceived);
-                            Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(f2, 2).ToString(), _tmp[1] });
+                            Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(value, 2).ToString(), _tmp[1] });
                         }
                         break;
 
                     case 0x7e: //µC Temperatur
                         {
-                            string texttemp = string.Format("{0:X2}{1:X2}{2:X2}{3:X2}"
+                            string _tmpstr = string.Format("{0:X2}{1:X2}{2:X2}{3:X2}"
                                 , _tmp[2], _tmp[3], _tmp[4], _tmp[5]);
 
-                            uint f1 = Convert.ToUInt32(texttemp, 16);
-                            TempCounts = f1;
+                            uint counts = Convert.ToUInt32(_tmpstr, 16);
+                            TempCounts = counts;
                             // Computed signed and in double, so counts above Vref25 (below 25 °C)
                             // give a negative difference and the fraction is kept for the
-                            // rounding. Example: Vref25 = 1000 and SLOPE = 40: f1 = 980 gives
+                            // rounding. Example: Vref25 = 1000 and SLOPE = 40: counts = 980 gives
                             // 20 × 100 / 40 + 25 = 75, 983 gives 67.5, 1002 gives 20.
-                            double f2 = ((double)Vref25 - f1) * 100 / SLOPE + V25_REF_TEMP;
+                            double value = ((double)Vref25 - counts) * 100 / SLOPE + V25_REF_TEMP;
 
                             DataReceived uiHandler = new DataReceived(OnDataReceived);
-                            Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(f2, 2).ToString(), _tmp[1] });
+                            Dispatcher.BeginInvoke(uiHandler, new object[] { Math.Round(value, 2).ToString(), _tmp[1] });
                         }
                         break;
 
@@ -844,13 +844,13 @@ namespace GBS_SSI_BT_Configurator
                             string _tmpstr = string.Format("{0:X2}{1:X2}{2:X2}{3:X2}"
                                 , _tmp[2], _tmp[3], _tmp[4], _tmp[5]);
 
-                            uint _uitp = Convert.ToUInt32(_tmpstr, 16);
+                            uint _in = Convert.ToUInt32(_tmpstr, 16);
 
                             //set it to mm
-                            var _uitemp = _uitp / 1000;
+                            var _mm = _in / 1000;
 
                             DataReceived uiHandler = new DataReceived(OnDataReceived);
-                            Dispatcher.BeginInvoke(uiHandler, new object[] { _uitemp.ToString(), _tmp[1] });
+                            Dispatcher.BeginInvoke(uiHandler, new object[] { _mm.ToString(), _tmp[1] });
                         }
                         break;
                     case 0x3f: // Read Position
@@ -2178,14 +2178,14 @@ namespace GBS_SSI_BT_Configurator
 
         private void calculateSF()
         {
-            int r = 0;
+            int gradient = 0;
             int ScaleFactor = 0;
 
             if ("" != txb_Gradient.Text)
             {
                 try
                 {
-                    r = Convert.ToInt32(txb_Gradient.Text);
+                    gradient = Convert.ToInt32(txb_Gradient.Text);
                 }
                 catch (Exception)
                 {
@@ -2196,8 +2196,8 @@ namespace GBS_SSI_BT_Configurator
 
             // Scale factor = gradient × 4096 / 100, rounded. Example: 283 gives 11591.68, which
             // becomes 11592.
-            double record = (r * 4096 / 100.0);
-            ScaleFactor = Convert.ToInt32(Math.Round(record));
+            double scaled = (gradient * 4096 / 100.0);
+            ScaleFactor = Convert.ToInt32(Math.Round(scaled));
 
             lbl_ScaleFactor.Content = Convert.ToString(ScaleFactor);
         }
